@@ -442,10 +442,10 @@ namespace CurveWebControl
                 {
                     // For maxnumber 37: jw 7 > 4, count 1, 37/10 is integer 3, so dw = (3+1)*10 =
                     // 40; with kds 5 the unit is 8.
-                    dw = (maxnumber / System.Math.Pow(10, count) + 1) * System.Math.Pow(10, count);
+                    dw = (maxnumber / (int)System.Math.Pow(10, count) + 1) * System.Math.Pow(10, count);
                 }
                 else
-                    dw = (maxnumber / System.Math.Pow(10, count) + 0.5) * System.Math.Pow(10, count);
+                    dw = (maxnumber / (int)System.Math.Pow(10, count) + 0.5) * System.Math.Pow(10, count);
             }
             else if (maxnumber > 4)
                 dw = 10;

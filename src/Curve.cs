@@ -168,6 +168,8 @@ namespace CurveWebControl
             {
                 // With both signs the image and the plot area are twice as tall, and the labels
                 // run from -kds to kds units around the middle line.
+                dc.Dispose();
+                bp.Dispose();
                 bp = new Bitmap(zmwidth, zmheight * 2);
                 dc = Graphics.FromImage(bp);
                 dc.Clear(Color.AliceBlue);
@@ -198,6 +200,8 @@ namespace CurveWebControl
             { //判断是否存在正数
                 if (Pflag)
                 {
+                    dc.Dispose();
+                    bp.Dispose();
                     bp = new Bitmap(zmwidth, zmheight);
                     dc = Graphics.FromImage(bp);
                     dc.Clear(Color.AliceBlue);
@@ -224,6 +228,8 @@ namespace CurveWebControl
                     // Negative-only charts move the plot down to 40 and draw the title in a
                     // smaller font; the field stays 40 for later renders of this instance.
                     cxtop = 40;
+                    dc.Dispose();
+                    bp.Dispose();
                     bp = new Bitmap(zmwidth, zmheight);
                     dc = Graphics.FromImage(bp);
                     dc.Clear(Color.AliceBlue);
@@ -454,9 +460,9 @@ namespace CurveWebControl
 
 
 
-            // The cast binds before the division, so this is integer division; a result of 0 is
-            // raised to 1 so Getkd never divides by zero.
-            int kddw1 = (int)dw / kds;
+            // The unit is rounded up, so kds units reach dw and the largest value stays inside the
+            // plot; a result of 0 is raised to 1 so Getkd never divides by zero.
+            int kddw1 = (int)System.Math.Ceiling(dw / kds);
             if (kddw1 == 0)
                 kddw1 = 1;
 

@@ -143,6 +143,13 @@ namespace CurveWebControl.Tests
             {
                 Assert.Equal(30, kddw);
             }
+            // 14 rounds up to 15, and 15 / 10 rounds up to 2, so ten steps reach 20 and 14 stays inside the plot
+            Hashtable settings = Settings("K");
+            settings["Kds"] = 10;
+            using (Render(Items(Series("a", 10, 14)), settings, out html, out kddw))
+            {
+                Assert.Equal(2, kddw);
+            }
         }
 
         [Fact]

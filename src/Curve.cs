@@ -273,7 +273,7 @@ namespace CurveWebControl
         }
 
         //画点
-        private void Printpoint(System.Drawing.Graphics bp, Hashtable table)
+        private void Printpoint(System.Drawing.Graphics dc, Hashtable table)
         {
             int count = 0;
             foreach (DictionaryEntry de in table)
@@ -294,12 +294,12 @@ namespace CurveWebControl
                     // at the bottom of the plot.
                     int y = cxtop + height - (int)t;
                     //数据点的描述
-                    bp.FillRectangle(new SolidBrush(ccolor), new Rectangle(j * cjj + cxleft, y, 2, 2));
-                    bp.DrawString(dt.Rows[j].ItemArray[1].ToString(), new Font("宋体", 9), new SolidBrush(Color.Black), new PointF(j * cjj + cxleft + 5, y - 10));
+                    dc.FillRectangle(new SolidBrush(ccolor), new Rectangle(j * cjj + cxleft, y, 2, 2));
+                    dc.DrawString(dt.Rows[j].ItemArray[1].ToString(), new Font("宋体", 9), new SolidBrush(Color.Black), new PointF(j * cjj + cxleft + 5, y - 10));
                     // ox is -1 only before the first point, so lines join each point to the one
                     // before it in the same series.
                     if (ox != -1)
-                        bp.DrawLine(new Pen(ccolor, 1.6f), new Point(ox + 1, oy), new Point(j * cjj + cxleft, y));
+                        dc.DrawLine(new Pen(ccolor, 1.6f), new Point(ox + 1, oy), new Point(j * cjj + cxleft, y));
 
                     ox = j * cjj + cxleft;
                     oy = y;
@@ -307,12 +307,12 @@ namespace CurveWebControl
 
                 }
                 //每组点的介绍
-                bp.DrawLine(new Pen(ccolor, 1.6f), new Point(width + 20 + cxleft, cxtop + count * 15 + 5), new Point(width + cxleft + 70, cxtop + count * 15 + 5));
-                bp.DrawString(dt.TableName, new Font("宋体", 9), new SolidBrush(Color.Black), new Point(width + cxleft + 80, cxtop + count * 15 + 5));
+                dc.DrawLine(new Pen(ccolor, 1.6f), new Point(width + 20 + cxleft, cxtop + count * 15 + 5), new Point(width + cxleft + 70, cxtop + count * 15 + 5));
+                dc.DrawString(dt.TableName, new Font("宋体", 9), new SolidBrush(Color.Black), new Point(width + cxleft + 80, cxtop + count * 15 + 5));
             }
 
         }
-        private void NPrintpoint(System.Drawing.Graphics bp, Hashtable table)
+        private void NPrintpoint(System.Drawing.Graphics dc, Hashtable table)
         {
             int count = 0;
             foreach (DictionaryEntry de in table)
@@ -333,10 +333,10 @@ namespace CurveWebControl
                     // below the top edge.
                     int y = cxtop - (int)t;
                     //数据点的描述
-                    bp.FillRectangle(new SolidBrush(ccolor), new Rectangle(j * cjj + cxleft, y, 2, 2));
-                    bp.DrawString(dt.Rows[j].ItemArray[1].ToString(), new Font("宋体", 9), new SolidBrush(Color.Black), new PointF(j * cjj + cxleft + 5, y - 10));
+                    dc.FillRectangle(new SolidBrush(ccolor), new Rectangle(j * cjj + cxleft, y, 2, 2));
+                    dc.DrawString(dt.Rows[j].ItemArray[1].ToString(), new Font("宋体", 9), new SolidBrush(Color.Black), new PointF(j * cjj + cxleft + 5, y - 10));
                     if (ox != -1)
-                        bp.DrawLine(new Pen(ccolor, 1.6f), new Point(ox + 1, oy), new Point(j * cjj + cxleft, y));
+                        dc.DrawLine(new Pen(ccolor, 1.6f), new Point(ox + 1, oy), new Point(j * cjj + cxleft, y));
 
                     ox = j * cjj + cxleft;
                     oy = y;
@@ -344,15 +344,15 @@ namespace CurveWebControl
 
                 }
                 //每组点的介绍
-                bp.DrawLine(new Pen(ccolor, 1.6f), new Point(width + cxleft + 20, cxtop + count * 15 + 5), new Point(width + cxleft + 70, cxtop + count * 15 + 5));
-                bp.DrawString(dt.TableName, new Font("宋体", 9), new SolidBrush(Color.Black), new Point(width + cxleft + 80, cxtop + count * 15 + 5));
+                dc.DrawLine(new Pen(ccolor, 1.6f), new Point(width + cxleft + 20, cxtop + count * 15 + 5), new Point(width + cxleft + 70, cxtop + count * 15 + 5));
+                dc.DrawString(dt.TableName, new Font("宋体", 9), new SolidBrush(Color.Black), new Point(width + cxleft + 80, cxtop + count * 15 + 5));
             }
 
         }
 
 
         //画坐标底部点
-        private void PrintXaxis(System.Drawing.Graphics bp, Hashtable table)
+        private void PrintXaxis(System.Drawing.Graphics dc, Hashtable table)
         {
             //记录个数最大的
             DataTable dtphyxs = new DataTable();
@@ -368,8 +368,8 @@ namespace CurveWebControl
 
             for (int j = 0; j < dtphyxs.Rows.Count; j++)
             {
-                bp.FillRectangle(new SolidBrush(Color.Black), new Rectangle(j * cjj + cxleft - 2, cxtop + height - 2, 4, 4));
-                bp.DrawString(dtphyxs.Rows[j].ItemArray[0].ToString(), new Font("宋体", 9), new SolidBrush(Color.Black), new PointF(j * cjj + cxleft, cxtop + height + 5));
+                dc.FillRectangle(new SolidBrush(Color.Black), new Rectangle(j * cjj + cxleft - 2, cxtop + height - 2, 4, 4));
+                dc.DrawString(dtphyxs.Rows[j].ItemArray[0].ToString(), new Font("宋体", 9), new SolidBrush(Color.Black), new PointF(j * cjj + cxleft, cxtop + height + 5));
 
             }
         }

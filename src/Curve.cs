@@ -286,7 +286,7 @@ namespace CurveWebControl
                 for (int j = 0; j < dt.Rows.Count; j++)
                 {
                     //如果为null则转化为0
-                    if (dt.Rows[j].ItemArray[1].GetType().Name.ToString() == "DBNull")
+                    if (dt.Rows[j].ItemArray[1].GetType().Name == "DBNull")
                         dt.Rows[j].ItemArray[1] = 0;
 
                     float t = Getkd(System.Convert.ToSingle(dt.Rows[j].ItemArray[1]));
@@ -325,7 +325,7 @@ namespace CurveWebControl
                 for (int j = 0; j < dt.Rows.Count; j++)
                 {
                     //如果为null则转化为0
-                    if (dt.Rows[j].ItemArray[1].GetType().Name.ToString() == "DBNull")
+                    if (dt.Rows[j].ItemArray[1].GetType().Name == "DBNull")
                         dt.Rows[j].ItemArray[1] = 0;
 
                     float t = Getkd(System.Convert.ToSingle(dt.Rows[j].ItemArray[1]));
@@ -381,7 +381,7 @@ namespace CurveWebControl
 
             // Pixels per data unit: kds units of kddw fill the plot height. With height 250, kds 5
             // and kddw 30, each unit is 250/150 of a pixel.
-            bi = height / (kds * (float)kddw);
+            bi = height / (kds * kddw);
             return Tsize * bi;
         }
         //找出最大值
@@ -473,14 +473,13 @@ namespace CurveWebControl
         public static Color GetChartItemColor(int itemIndex)
         {
             Color result;
-            int itemIndex2 = itemIndex;
             // Index 14 falls to the default, and larger indexes wrap with modulo 14, so 15 maps to
             // 1; several indexes share Pink.
-            if (itemIndex2 > 14)
+            if (itemIndex > 14)
             {
-                itemIndex2 %= 14;
+                itemIndex %= 14;
             }
-            switch (itemIndex2)
+            switch (itemIndex)
             {
                 case 0:
                     result = System.Drawing.Color.Green;

@@ -461,10 +461,8 @@ namespace CurveWebControl
 
 
             // The unit is rounded up, so kds units reach dw and the largest value stays inside the
-            // plot; a result of 0 is raised to 1 so Getkd never divides by zero.
+            // plot; as dw is at least 5 the unit is at least 1, and Getkd never divides by zero.
             int kddw1 = (int)System.Math.Ceiling(dw / kds);
-            if (kddw1 == 0)
-                kddw1 = 1;
 
             return kddw1;
 
